@@ -25,10 +25,9 @@ namespace JALMENIA.ApplicationStandard.ApplicationBlocks.ExceptionManagement
 
             StreamWriter theWriter;
 
-            // The file name has one-second resolution, so two reports within the same second share
-            // a name and FileMode.Create overwrites the earlier one. The folder must already
-            // exist.
-            using (FileStream fileStream = File.Open((folder + "\\" + System.DateTime.Now.ToString("ddMMyyyyHHmmss") + ".xml"), FileMode.Create, FileAccess.ReadWrite))
+            // The file name starts with the time stamp and ends with a unique suffix, so two reports
+            // within the same second each get a file of their own. The folder must already exist.
+            using (FileStream fileStream = File.Open((folder + "\\" + System.DateTime.Now.ToString("ddMMyyyyHHmmss") + "_" + Guid.NewGuid().ToString("N") + ".xml"), FileMode.CreateNew, FileAccess.ReadWrite))
             using (theWriter = new StreamWriter(fileStream))
             {
                 theWriter.Write(ExceptionInfo.OuterXml);

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlTypes;
 using JALMENIA.ApplicationStandard.Data.Attributes;
-using JALMENIA.ApplicationStandard.Util.Misc;
 
 namespace JALMENIA.ApplicationStandard.Data.Common
 {
