@@ -959,7 +959,7 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
                 }
             }
 
-            if (sortedColumns != null)
+            if (sortedColumns != null && sortedColumns.Length > 0)
             {
                 commandSQL.Append(" order by ");
                 foreach (String column in sortedColumns)
@@ -1030,7 +1030,7 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
                     }
                 }
             }
-            if (sortedColumns != null)
+            if (sortedColumns != null && sortedColumns.Length > 0)
             {
                 commandSQL.Append(" order by ");
                 foreach (String column in sortedColumns)
@@ -1112,7 +1112,7 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
                 commandSQL.Append(" " + queryAdd.GetQuery());
             }
 
-            if (sortedColumns != null)
+            if (sortedColumns != null && sortedColumns.Length > 0)
             {
                 commandSQL.Append(" order by ");
                 foreach (string column in sortedColumns)
@@ -1157,8 +1157,8 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
 
         public String GetSqlForPaging(string Sql, int PageIndex, int PageSize, bool InsertTotalRecords)
         {
-            int intStartRow = PageSize * PageIndex;
-            int intEndRow = intStartRow + PageSize;
+            int intStartRow = PageSize * PageIndex + 1;
+            int intEndRow = PageSize * (PageIndex + 1);
             int pos;
             int iSelect;
             string strLastClouse;
