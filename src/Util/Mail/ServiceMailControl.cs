@@ -69,7 +69,7 @@ namespace JALMENIA.ApplicationStandard.Util.Mail
 
             servicemail_container_folder += "SMC" + hashCodeServiceMail.Replace(".bin", "");
 
-            servicemail_container_subfolder = servicemail_container_folder + ServiceMailContainer.ContainerAttachment();            
+            servicemail_container_subfolder = servicemail_container_folder + "\\" + ServiceMailContainer.ContainerAttachment();            
 
             bool result = false;
 
@@ -89,7 +89,7 @@ namespace JALMENIA.ApplicationStandard.Util.Mail
                 mail.Body = serviceMail.Body;
                 mail.BodyEncoding = System.Text.Encoding.Default;
                 mail.IsBodyHtml = true;
-                mail.Priority = (MailPriority)serviceMail.Priority;
+                mail.Priority = (MailPriority)Enum.Parse(typeof(MailPriority), serviceMail.Priority.ToString());
                 mail.SubjectEncoding = System.Text.Encoding.Default;
 
                 try
