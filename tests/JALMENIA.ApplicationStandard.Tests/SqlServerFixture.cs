@@ -19,10 +19,7 @@ namespace JALMENIA.ApplicationStandard.Tests
 
         public SqlServerFixture()
         {
-            string output = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
-            string configuration = Path.GetFileName(Path.GetDirectoryName(output));
-            string root = Path.GetFullPath(Path.Combine(output, "../../../../.."));
-            string server = Path.Combine(root, "stubs/SqlServer/bin/" + configuration + "/net10.0/SqlServer.dll");
+            string server = Repository.Built("SqlServer", "net10.0", "SqlServer.dll");
             string database = Path.Combine(Path.GetTempPath(), "JALMENIA.ApplicationStandard.Tests.db");
             foreach (string file in Directory.GetFiles(Path.GetTempPath(), "JALMENIA.ApplicationStandard.Tests.db*"))
                 File.Delete(file);

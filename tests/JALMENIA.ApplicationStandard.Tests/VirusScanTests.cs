@@ -12,9 +12,8 @@ namespace JALMENIA.ApplicationStandard.Tests
         public VirusScanTests()
         {
             // VirusScanPath names the stand-in scanner (stubs/virusscan/scan) copied here.
-            string output = AppDomain.CurrentDomain.BaseDirectory;
             Directory.CreateDirectory(Root);
-            File.Copy(Path.Combine(output, "../../../../../stubs/virusscan/scan"), Root + "/virusscan", true);
+            File.Copy(Repository.File("stubs/virusscan/scan"), Root + "/virusscan", true);
         }
 
         [Fact]
