@@ -23,6 +23,7 @@ namespace JALMENIA.ApplicationStandard.Tests
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Configs/servers.xml"), _servers, true);
             if (Directory.Exists(Maildir))
                 Directory.Delete(Maildir, true);
+            Directory.CreateDirectory(Path.GetDirectoryName(Maildir));
             Start();
         }
 
