@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Data.SqlClient;
 
 namespace JALMENIA.ApplicationStandard.Data
 {
@@ -43,12 +44,28 @@ namespace JALMENIA.ApplicationStandard.Data
         }
 
         /// <summary>
-        /// Método encargado de retornar la instrucción final
+        /// Método encargado de retornar la instrucción final; cada valor queda como el parámetro
+        /// @queryAdditional{n} que GetParameters entrega
         /// </summary>
         /// <returns>Retorna instrucción</returns>
         public string GetQuery()
         {
-            return string.Format(_query, this._conditions.ToArray());
+            object[] parameterNames = new object[this._conditions.Count];
+            for (int i = 0; i < parameterNames.Length; i++)
+                parameterNames[i] = "@queryAdditional" + i;
+            return string.Format(_query, parameterNames);
+        }
+
+        /// <summary>
+        /// Método encargado de retornar los valores de la instrucción como parámetros
+        /// </summary>
+        /// <returns>Retorna parámetros</returns>
+        public SqlParameter[] GetParameters()
+        {
+            SqlParameter[] parameters = new SqlParameter[this._conditions.Count];
+            for (int i = 0; i < parameters.Length; i++)
+                parameters[i] = new SqlParameter("@queryAdditional" + i, this._conditions[i]);
+            return parameters;
         }
     }
 }

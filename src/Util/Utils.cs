@@ -114,7 +114,7 @@ namespace JALMENIA.ApplicationStandard.Util
         {
             string cultura = Thread.CurrentThread.CurrentCulture.Name;
             if (cultura.IndexOf("-") > 0)
-                return cultura.Substring(cultura.IndexOf("-") - 2, 2);
+                return cultura.Substring(0, cultura.IndexOf("-"));
             else
                 return cultura;
         }

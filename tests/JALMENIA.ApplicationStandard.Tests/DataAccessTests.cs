@@ -151,6 +151,8 @@ namespace JALMENIA.ApplicationStandard.Tests
             Assert.Equal(3m, ReadProduct(withNotes).Price);
             Assert.Equal(2m, ReadProduct(withoutNotes).Price);
             Assert.Equal(1m, ReadProduct(otherName).Price);
+            Assert.Equal(1, products.Update(new Product { Name = "Book", Price = 4m }, null, false, new Product { ProductId = otherName }, null, null));
+            Assert.Equal(4m, ReadProduct(otherName).Price);
         }
 
         [Fact]
@@ -223,7 +225,7 @@ namespace JALMENIA.ApplicationStandard.Tests
             inner.Add(typeof(Product), new Product { Name = "Pen" }, "Name", "Price");
             inner.Add(typeof(Category), "Name");
             DataSet innerJoin = products.DataRelation(inner, null, FindOptions.argumentStart, null, null,
-                new QueryAdditional("and [Product].[Price] > {0}", 2), "ProductName");
+                new QueryAdditional("and [Product].[Price] > {0} and [Product].[Name] <> {1}", 2, "Pen's"), "ProductName");
 
             ListColumnsRelation left = new ListColumnsRelation();
             left.Add(typeof(ProductOptionalCategory));

@@ -70,7 +70,7 @@ namespace JALMENIA.ApplicationStandard.Tests
             string marker = Guid.NewGuid().ToString("N");
             ServiceMail mail = new ServiceMail { To = "someone@example.com", Subject = "Welcome " + marker, Priority = ServiceMailPriority.Low };
             mail.ExtractBodyFrom(new Hashtable { { "name", "Ana" }, { "code", "42" } }, Root + "/Files\\welcome.html");
-            mail.AttachmentAdd(Root + "/Files\\report.txt");
+            mail.AttachmentAdd(Root + "/Files/report.txt");
             mail.Save();
             string queued = Path.GetFileName(Assert.Single(Directory.GetFiles(Container)));
 
@@ -81,7 +81,7 @@ namespace JALMENIA.ApplicationStandard.Tests
             Assert.Contains("To: someone@example.com", message);
             Assert.Contains("X-RcptTo: someone@example.com, archive@example.com", message);
             Assert.Contains("X-Priority: 5", message);
-            Assert.Contains("<p>Hello Ana,</p><p>your code is 42.</p>", Encoding.UTF8.GetString(Part(message, "text/html")));
+            Assert.Contains("<p>Hello Ana,</p>" + Environment.NewLine + "<p>your code is 42.</p>", Encoding.UTF8.GetString(Part(message, "text/html")));
             using (ZipFile zip = new ZipFile(new MemoryStream(Part(message, "application/octet-stream; name=Attachments.zip"))))
             using (StreamReader reader = new StreamReader(zip.GetInputStream(zip.GetEntry("report.txt"))))
             {
@@ -94,6 +94,8 @@ namespace JALMENIA.ApplicationStandard.Tests
         [Fact]
         public void HighPriority_GoesThroughFastQueue()
         {
+            Directory.Delete(Container + "/Fast");
+            Assert.Equal(0, new ServiceMailControl().VerifyFiles(true));
             string marker = Guid.NewGuid().ToString("N");
             new ServiceMail { To = "someone@example.com", Subject = "Urgent " + marker, Body = "now", Priority = ServiceMailPriority.High }.Save();
 
@@ -143,7 +145,7 @@ namespace JALMENIA.ApplicationStandard.Tests
             mail.ExtractBodyFrom(new Hashtable { { "name", "Ana" } }, Root + "/Files\\welcome.html");
             Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
 
-            Assert.Equal("<p>Olá Ana</p>", mail.Body);
+            Assert.Equal("<p>Olá Ana</p>" + Environment.NewLine, mail.Body);
             Assert.Throws<Exception>(() => mail.ExtractBodyFrom(null, Root + "/Files\\welcome.html"));
         }
     }

@@ -68,6 +68,7 @@ namespace JALMENIA.ApplicationStandard.Tests
                 URL url = new URL();
                 Assert.Equal("/shop/cart.aspx?a=1&b=9", url.ChangeQuerystringField("/shop/cart.aspx?a=1&b=2", "b", "9"));
                 Assert.Equal("/shop/cart.aspx?a=1&c=3", url.ChangeQuerystringField("/shop/cart.aspx?a=1", "c", "3"));
+                Assert.Equal("/shop/cart.aspx?flag&q=a=b&Page=3", url.ChangeQuerystringField("/shop/cart.aspx?flag&q=a=b&Page=2", "Page", "3"));
                 Assert.Equal("list.aspx", url.GetPagename("/shop/list.aspx?page=2"));
                 Assert.Equal("cart.aspx", url.GetPagename());
                 Assert.Equal("http://shop.example/shop/list.aspx", url.GetCompleteUrl("/shop/list.aspx"));
@@ -86,9 +87,11 @@ namespace JALMENIA.ApplicationStandard.Tests
                     list.Add(2);
                     list.RemoveAt(0);
                     new SmartList<int>(mode, false).Add(7);
+                    new SmartList<int>(mode, true, "other").Add(5);
 
                     Assert.Equal(new[] { 2 }, new SmartList<int>(mode).Items);
                     Assert.Equal(new[] { 7 }, new SmartList<int>(mode, false).Items);
+                    Assert.Equal(new[] { 5 }, new SmartList<int>(mode, true, "other").Items);
                 }
             });
         }

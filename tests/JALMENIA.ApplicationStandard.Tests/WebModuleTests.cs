@@ -32,6 +32,7 @@ namespace JALMENIA.ApplicationStandard.Tests
 
             Assert.Contains("Path: /Default.aspx", page);
             Assert.Contains("Query: id=42", page);
+            Assert.Contains("Query: id=7", Get("items/7"));
         }
 
         [Fact]
@@ -59,6 +60,7 @@ namespace JALMENIA.ApplicationStandard.Tests
             Assert.InRange(CurrentSize(first), 1, 10000);
             Assert.InRange(CurrentSize(second), CurrentSize(first) + 1, 50000);
             Assert.StartsWith("HTTP/1.1 200", response);
+            Assert.Contains("Body: 100000", response);
             Assert.Matches(@"TotalSize: *\r?\nCurrentSize: *\r?\n", Get("Default.aspx?progress=" + guid));
         }
     }

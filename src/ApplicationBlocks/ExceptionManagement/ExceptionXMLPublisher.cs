@@ -15,9 +15,9 @@ namespace JALMENIA.ApplicationStandard.ApplicationBlocks.ExceptionManagement
 		void IExceptionXmlPublisher.Publish(XmlDocument ExceptionInfo,NameValueCollection ConfigSettings)
 		{
             string folder;
-            // A null settings collection falls back to the default folder; a collection without a
-            // "fileName" key gives a null folder.
-            if (ConfigSettings != null)
+            // A null settings collection, or one without a "fileName" key, falls back to the
+            // default folder.
+            if (ConfigSettings != null && ConfigSettings["fileName"] != null)
                 folder = ConfigSettings["fileName"];
             else
                 //Set the default

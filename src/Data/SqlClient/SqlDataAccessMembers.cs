@@ -672,7 +672,8 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
 
             tableName = GetTableName();
             commandSQL.AppendFormat("update [{0}] set ", tableName);
-            columns = GetColumns(ref valueObject, true, false, discardedNullValue, null, ref listParameter, null);
+            // Identity columns stay out of the set list, as in an insert.
+            columns = GetColumns(ref valueObject, true, true, discardedNullValue, null, ref listParameter, null);
             foreach (String column in columns)
             {
                 commandSQL.AppendFormat("[{0}] = @{0}", column);
@@ -1110,6 +1111,8 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
             if (queryAdd != null)
             {
                 commandSQL.Append(" " + queryAdd.GetQuery());
+                foreach (SqlParameter sqlParameter in queryAdd.GetParameters())
+                    listParameter.Add(sqlParameter.ParameterName, sqlParameter);
             }
 
             if (sortedColumns != null && sortedColumns.Length > 0)

@@ -37,6 +37,7 @@ namespace JALMENIA.ApplicationStandard.Util.Collections
 
         EPersistMode PersistMode;
         bool IsoleteByPage;
+        string Name;
 
         public SmartList()
         {
@@ -57,6 +58,16 @@ namespace JALMENIA.ApplicationStandard.Util.Collections
         /// </summary>
         public SmartList(EPersistMode pm, bool isolateByPage)
         {
+            Init(pm, isolateByPage);
+        }
+
+        /// <summary>
+        /// Inicia a lista com seu tipo de cache, isolando ou não por página, e com um nome
+        /// que a separa das outras listas do mesmo tipo
+        /// </summary>
+        public SmartList(EPersistMode pm, bool isolateByPage, string name)
+        {
+            Name = name;
             Init(pm, isolateByPage);
         }
 
@@ -128,12 +139,12 @@ namespace JALMENIA.ApplicationStandard.Util.Collections
             switch (PersistMode)
             {
                 case EPersistMode.VIEWSTATE:
-                    return this.ToString();
+                    return this.ToString() + Name;
                 case EPersistMode.SESSION:                    
-                    return keyPage + this.ToString();
+                    return keyPage + this.ToString() + Name;
                 case EPersistMode.CACHE:
                     string sessionId = HttpContext.Current.Session.SessionID;
-                    return keyPage + sessionId + this.ToString();
+                    return keyPage + sessionId + this.ToString() + Name;
                 default:
                     throw new Exception("Persist mode is invalid");
             }

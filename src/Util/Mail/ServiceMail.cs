@@ -92,7 +92,7 @@ namespace JALMENIA.ApplicationStandard.Util.Mail
                             theLine = theLine.Replace("$" + htKey.ToUpper(), ht[htKey].ToString());
                     }
 
-                    stringBuilder.Append(theLine);
+                    stringBuilder.AppendLine(theLine);
                 }
             }
             finally
@@ -115,7 +115,7 @@ namespace JALMENIA.ApplicationStandard.Util.Mail
             if (languageCurrent == languageDefault)
                 return fullpath;
             
-            string fileMask = fullpath.Substring(0, fullpath.LastIndexOf("\\") + 1) + shortname + "." + languageCurrent + extension;
+            string fileMask = fullpath.Substring(0, fullpath.LastIndexOfAny(new char[] { '\\', '/' }) + 1) + shortname + "." + languageCurrent + extension;
             
             if (!System.IO.File.Exists(fileMask))
                 throw new Exception("ServiceMail - MaskFile of the current culture doest not exist. See the full path: " + fileMask);
@@ -179,7 +179,7 @@ namespace JALMENIA.ApplicationStandard.Util.Mail
             using (FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             {
                 ServiceMailAttachment serviceMailAttachment = new ServiceMailAttachment();
-                serviceMailAttachment.FileName = fileName.Substring(fileName.LastIndexOf("\\"));
+                serviceMailAttachment.FileName = fileName.Substring(fileName.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
                 serviceMailAttachment.Attachment = ServiceMailControl.ReadBinary(fileStream);
                 this.Attachments.Add(serviceMailAttachment);
             }

@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Collections.Specialized;
 using System.Net.Mail;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
 
 using ICSharpCode.SharpZipLib.Zip;
 
@@ -84,7 +85,8 @@ namespace JALMENIA.ApplicationStandard.Util.Mail
             {
                 mail.From = new MailAddress(serviceMailServer.FromMail, serviceMailServer.FromName);
                 mail.To.Add(serviceMail.To);
-                mail.Bcc.Add(ConfigurationManager.AppSettings["MailBcc"]);
+                if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["MailBcc"]))
+                    mail.Bcc.Add(ConfigurationManager.AppSettings["MailBcc"]);
                 mail.Subject = serviceMail.Subject;
                 mail.Body = serviceMail.Body;
                 mail.BodyEncoding = System.Text.Encoding.Default;
@@ -203,12 +205,16 @@ namespace JALMENIA.ApplicationStandard.Util.Mail
             AsyncCallback callback;
             AsyncSend asyncSend;
 
-            Random random;
+            Random random = new Random();
 
             int maxServers = ServiceMailContainer.GetServers().Count - 1;
             int count = 0;
 
             string[] files;
+
+            // Before any mail is saved the container folders don't exist yet.
+            if (!Directory.Exists(ServiceMailContainer.Container() + "Fast\\"))
+                Directory.CreateDirectory(ServiceMailContainer.Container() + "Fast\\");
 
             if (fast)
                 files = Directory.GetFiles(ServiceMailContainer.Container() + "Fast\\");
@@ -221,7 +227,6 @@ namespace JALMENIA.ApplicationStandard.Util.Mail
             {
                 if (count > 10)
                 {
-                    count--;
                     break;
                 }
 
@@ -232,8 +237,6 @@ namespace JALMENIA.ApplicationStandard.Util.Mail
                 asyncSend = new AsyncSend(Send);
 
                 callback = new AsyncCallback(AsyncCallbackSend);
-                    
-                random = new Random();
 
                 IAsyncResult ar = asyncSend.BeginInvoke(hashCodeServiceMail, ServiceMailContainer.GetServers()[random.Next(0, maxServers + 1)], fast, callback, hashCodeServiceMail);
         
@@ -250,7 +253,7 @@ namespace JALMENIA.ApplicationStandard.Util.Mail
 
                 string result = dlgt.EndInvoke(asyncResult).ToString();
 
-                _total--;
+                Interlocked.Decrement(ref _total);
 
                 WriteLog("On CallBack: result is " + result);
                 WriteLog("Finish process file: " + asyncResult.AsyncState.ToString());

@@ -47,7 +47,7 @@ namespace JALMENIA.ApplicationStandard.Util.Serialization
             StreamWriter sw = null;
             try
             {
-                sw = new StreamWriter(filename, false, Encoding.Default);
+                sw = new StreamWriter(filename, false, Encoding.UTF8);
                 sw.Write(content);
             }
             finally

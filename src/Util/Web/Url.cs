@@ -35,8 +35,8 @@ namespace JALMENIA.ApplicationStandard.Util.Web
                 foreach (string nameValue in queryString)
                 {
                     strValues = nameValue.Split('=');
-                    if (strValues[0].ToLower() != fieldName)
-                        newQueryString = newQueryString + strValues[0] + "=" + strValues[1] + "&"; ;
+                    if (strValues[0].ToLower() != fieldName.ToLower())
+                        newQueryString = newQueryString + nameValue + "&"; ;
                 }
             }
 
@@ -123,8 +123,8 @@ namespace JALMENIA.ApplicationStandard.Util.Web
                 Match m = r.Match(userUrl);
                 if (m.Success)
                 {
-                    int rootIndex = userUrl.IndexOf(item["url"].ToString());
-                    app.Context.RewritePath(rooUrl + item["rewrite"].ToString(), "", item["querystring"].ToString() + userUrl.Substring(rootIndex + item["url"].ToString().Length));
+                    int rootIndex = m.Index;
+                    app.Context.RewritePath(rooUrl + item["rewrite"].ToString(), "", item["querystring"].ToString() + userUrl.Substring(rootIndex + m.Length));
                 }
             }
         }

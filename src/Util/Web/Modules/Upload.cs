@@ -265,6 +265,16 @@ namespace JALMENIA.ApplicationStandard.Util.Web.Modules
                 t.GetField("_preloadedContent", binding).SetValue(request, textParts);
                 t.GetField("_preloadedContentRead", binding).SetValue(request, true);
             }
+            else
+            {
+                // Outside ISAPI: Mono's HttpRequest reads the body from its input_stream field; the
+                // integrated pipeline takes it back through InsertEntityBody.
+                FieldInfo inputStream = typeof(HttpRequest).GetField("input_stream", binding);
+                if (inputStream != null)
+                    inputStream.SetValue(HttpContext.Current.Request, new MemoryStream(textParts, 0, textParts.Length, false, true));
+                else
+                    HttpContext.Current.Request.InsertEntityBody(textParts, 0, textParts.Length);
+            }
         }
 
 
