@@ -547,41 +547,41 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
         protected void MountRelation(ref ListColumnsRelation listColumnsRelation, FindOptions findOptions, StringBuilder commandSQL, ref SortedList<string, SqlParameter> listParameter, ColumnsRelation cr)
         {
             String[] args;
-            SortedList<String, String[]> sl = this.GetColumnForeingKey(cr.ValueType);
+            SortedList<String, String[]> foreingKeys = this.GetColumnForeingKey(cr.ValueType);
 
-            if (sl.Count == 0)
+            if (foreingKeys.Count == 0)
                 return;
 
-            foreach (string key in sl.Keys)
+            foreach (string key in foreingKeys.Keys)
             {
-                ColumnsRelation cr2 = listColumnsRelation[key];
+                ColumnsRelation referenced = listColumnsRelation[key];
 
-                if (cr2 != null)
+                if (referenced != null)
                 {
-                    if ((commandSQL.ToString().IndexOf("join [" + GetTableName(cr2.ValueType) + "]")) > 0)
+                    if ((commandSQL.ToString().IndexOf("join [" + GetTableName(referenced.ValueType) + "]")) > 0)
                     {
                         continue;
                     }
 
-                    args = sl[key];
+                    args = foreingKeys[key];
 
                     commandSQL.AppendFormat(" {0} join [{1}] on [{1}].[{2}] = [{3}].[{4}]",
-                        args[0], this.GetTableName(cr2.ValueType), args[1], this.GetTableName(cr.ValueType), args[2]);
+                        args[0], this.GetTableName(referenced.ValueType), args[1], this.GetTableName(cr.ValueType), args[2]);
 
-                    if (cr2.Value != null)
+                    if (referenced.Value != null)
                     {
-                        SortedList<String, Type> columns = GetColumnsAndType(cr2.Value, ref listParameter);
-                        commandSQL.Append(this.MountSQLArguments(GetTableName(cr2.ValueType), columns, ref listParameter, findOptions));
+                        SortedList<String, Type> columns = GetColumnsAndType(referenced.Value, ref listParameter);
+                        commandSQL.Append(this.MountSQLArguments(GetTableName(referenced.ValueType), columns, ref listParameter, findOptions));
                     }
 
-                    this.MountRelation(ref listColumnsRelation, findOptions, commandSQL, ref listParameter, cr2);
+                    this.MountRelation(ref listColumnsRelation, findOptions, commandSQL, ref listParameter, referenced);
                 }
             }
         }
 
         #endregion
 
-        #region Métodos Protegidos
+        #region Métodos Públicos
 
         public int Insert(ValueObjectType valueObject, IDbTransaction transaction, Boolean returnID, params String[] columnsNotInclude)
         {
@@ -618,7 +618,7 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
                 if (transaction == null)
                     return Convert.ToInt32(SqlHelper.ExecuteScalar(CommandType.Text, commandSQL.ToString(), listParameter.ToArray()));
                 else
-                    return Convert.ToInt32(SqlHelper.ExecuteScalar((SqlTransaction)transaction, CommandType.Text, commandSQL.ToString(), listParameter.ToArray())); ;
+                    return Convert.ToInt32(SqlHelper.ExecuteScalar((SqlTransaction)transaction, CommandType.Text, commandSQL.ToString(), listParameter.ToArray()));
             }
             else
             {
@@ -722,9 +722,9 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
         {
             String tableName;
             SqlParameter sqlParameter;
-            List<SqlParameter> listParameterUpdate = new List<SqlParameter>();
-            List<SqlParameter> listParameterDelete = new List<SqlParameter>();
             List<SqlParameter> listParameterInsert = new List<SqlParameter>();
+            List<SqlParameter> listParameterDelete = new List<SqlParameter>();
+            List<SqlParameter> listParameterUpdate = new List<SqlParameter>();
             StringBuilder commandInsertSQL = new StringBuilder();
             StringBuilder commandUpdateSQL = new StringBuilder();
             StringBuilder commandDeleteSQL = new StringBuilder();
@@ -754,7 +754,7 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
                     sqlParameter.DbType = DbType.Int32;
                     sqlParameter.SourceColumn = primaryKeyName;
                     sqlParameter.SourceVersion = DataRowVersion.Original;
-                    listParameterInsert.Add(sqlParameter);
+                    listParameterUpdate.Add(sqlParameter);
 
                     sqlParameter = new SqlParameter();
                     sqlParameter.ParameterName = "@" + primaryKeyName;
@@ -771,14 +771,14 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
                     sqlParameter = new SqlParameter();
                     sqlParameter.ParameterName = "@" + dataColumn.ColumnName;
                     sqlParameter.SourceColumn = dataColumn.ColumnName;
-                    listParameterUpdate.Add(sqlParameter);
+                    listParameterInsert.Add(sqlParameter);
 
                     commandUpdateSQL.AppendFormat("[{0}] = @{0}", dataColumn.ColumnName);
                     commandUpdateSQL.Append(",");
                     sqlParameter = new SqlParameter();
                     sqlParameter.ParameterName = "@" + dataColumn.ColumnName;
                     sqlParameter.SourceColumn = dataColumn.ColumnName;
-                    listParameterInsert.Add(sqlParameter);
+                    listParameterUpdate.Add(sqlParameter);
                 }
             }
             commandInsertSQL.Remove(commandInsertSQL.Length - 1, 1);
@@ -788,10 +788,10 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
 
             if (transaction == null)
                 SqlHelper.UpdateDataSet(commandInsertSQL.ToString(), commandUpdateSQL.ToString(), commandDeleteSQL.ToString(),
-                    dataSet, listParameterUpdate.ToArray(), listParameterInsert.ToArray(), listParameterDelete.ToArray());
+                    dataSet, listParameterInsert.ToArray(), listParameterUpdate.ToArray(), listParameterDelete.ToArray());
             else
                 SqlHelper.UpdateDataSet((SqlTransaction)transaction, commandInsertSQL.ToString(), commandUpdateSQL.ToString(), commandDeleteSQL.ToString(),
-                    dataSet, listParameterUpdate.ToArray(), listParameterInsert.ToArray(), listParameterDelete.ToArray());
+                    dataSet, listParameterInsert.ToArray(), listParameterUpdate.ToArray(), listParameterDelete.ToArray());
         }
 
         public int Delete(ValueObjectType valueObject, IDbTransaction transaction, String[] columnsIsNull, String[] columnsIsNotNull)
@@ -910,26 +910,26 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
             SqlDataReader dr;
             String tableName;
             SortedList<String, Type> columns;
-            StringBuilder selectColumns2 = new StringBuilder();
+            StringBuilder selectList = new StringBuilder();
             StringBuilder commandSQL = new StringBuilder();
             SortedList<String, SqlParameter> listParameter = new SortedList<String, SqlParameter>();
 
             tableName = GetTableName();
 
             if (selectColumns == null)
-                selectColumns2.Append("*");
+                selectList.Append("*");
             else
             {
                 foreach (String column in selectColumns)
                 {
                     String ColumnString = GetColumn(column);
                     if (ColumnString != null)
-                        selectColumns2.Append(ColumnString + ",");
+                        selectList.Append(ColumnString + ",");
                 }
-                selectColumns2.Remove(selectColumns2.Length - 1, 1);
+                selectList.Remove(selectList.Length - 1, 1);
             }
 
-            commandSQL.AppendFormat(" select " + selectColumns2.ToString() + " from [{0}] with (nolock) where 1 = 1", tableName);
+            commandSQL.AppendFormat(" select " + selectList.ToString() + " from [{0}] with (nolock) where 1 = 1", tableName);
 
             if (valueObject != null)
             {
@@ -982,26 +982,26 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
         {
             String tableName;
             SortedList<String, Type> columns;
-            StringBuilder selectColumns2 = new StringBuilder();
+            StringBuilder selectList = new StringBuilder();
             StringBuilder commandSQL = new StringBuilder();
             SortedList<String, SqlParameter> listParameter = new SortedList<String, SqlParameter>();
 
             tableName = GetTableName();
 
             if (selectColumns == null)
-                selectColumns2.Append("*");
+                selectList.Append("*");
             else
             {
                 foreach (String column in selectColumns)
                 {
                     String columnString = GetColumn(column);
                     if (columnString != null)
-                        selectColumns2.Append(columnString + ",");
+                        selectList.Append(columnString + ",");
                 }
-                selectColumns2.Remove(selectColumns2.Length - 1, 1);
+                selectList.Remove(selectList.Length - 1, 1);
             }
 
-            commandSQL.AppendFormat(" select " + selectColumns2.ToString() + " from [{0}] with (nolock) where 1 = 1", tableName);
+            commandSQL.AppendFormat(" select " + selectList.ToString() + " from [{0}] with (nolock) where 1 = 1", tableName);
 
             if (valueObject != null)
             {
@@ -1054,27 +1054,27 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
                 throw new ArgumentNullException("listColumnsRelation");
             String tableName;
             SortedList<String, Type> columns;
-            StringBuilder selectColumns2;
+            StringBuilder selectList;
             SortedList<String, SqlParameter> listParameter = new SortedList<String, SqlParameter>();
 
             tableName = GetTableName(listColumnsRelation[0].ValueType);
 
-            selectColumns2 = new StringBuilder();
+            selectList = new StringBuilder();
             foreach (ColumnsRelation cr in listColumnsRelation)
             {
                 if (cr.Columns != null)
                 {
                     foreach (String column in cr.Columns)
-                        selectColumns2.AppendFormat(" [{0}].{1} as {0}{1},", this.GetTableName(cr.ValueType), this.GetColumn(column, cr.ValueType));
+                        selectList.AppendFormat(" [{0}].{1} as {0}{1},", this.GetTableName(cr.ValueType), this.GetColumn(column, cr.ValueType));
                 }
                 else
-                    selectColumns2.AppendFormat(" [{0}].*,", GetTableName(cr.ValueType));
+                    selectList.AppendFormat(" [{0}].*,", GetTableName(cr.ValueType));
             }
-            selectColumns2.Remove(selectColumns2.Length - 1, 1);
+            selectList.Remove(selectList.Length - 1, 1);
 
             StringBuilder commandSQL = new StringBuilder();
 
-            commandSQL.AppendFormat("select {0} from [{1}] with (nolock) ", selectColumns2.ToString(), tableName);
+            commandSQL.AppendFormat("select {0} from [{1}] with (nolock) ", selectList.ToString(), tableName);
             this.MountRelation(ref listColumnsRelation, findOptions, commandSQL, ref listParameter, listColumnsRelation[0]);
             commandSQL.Append(" where 1 = 1");
 
@@ -1164,7 +1164,7 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
             int intEndRow = PageSize * (PageIndex + 1);
             int pos;
             int iSelect;
-            string strLastClouse;
+            string strLastClause;
             string SqlPaging;
 
             pos = Sql.LastIndexOf("order by", StringComparison.OrdinalIgnoreCase);
@@ -1172,15 +1172,15 @@ namespace JALMENIA.ApplicationStandard.Data.SqlClient
                 throw new Exception("SQL tem que ter um order by especificado");
             else
             {
-                strLastClouse = Sql.Substring(pos);
+                strLastClause = Sql.Substring(pos);
 
-                if (string.IsNullOrEmpty(strLastClouse))
+                if (string.IsNullOrEmpty(strLastClause))
                     throw new Exception("Expressão order by inválida");
                 else
                 {
                     Sql = Sql.Substring(0, pos);
                     iSelect = Sql.IndexOf("select", StringComparison.OrdinalIgnoreCase);
-                    Sql = Sql.Insert(iSelect + "select".Length + 1, "ROW_NUMBER() OVER(" + strLastClouse + ") AS RowNumber,");
+                    Sql = Sql.Insert(iSelect + "select".Length + 1, "ROW_NUMBER() OVER(" + strLastClause + ") AS RowNumber,");
                     SqlPaging = "With Res As ({0})Select {3}Res.* From Res Where RowNumber between {1} And {2}";
 
                     if (InsertTotalRecords)
