@@ -23,14 +23,14 @@ namespace JALMENIA.ApplicationStandard.Util.Mail
         public static byte[] ReadBinary(FileStream stream)
         {
             // Length is number of bytes to read
-            byte[] imageBuf = new byte[stream.Length];
+            byte[] buffer = new byte[stream.Length];
 
             int offset = 0;
-            int remaining = imageBuf.Length;
+            int remaining = buffer.Length;
 
             while (remaining > 0)
             {
-                int read = stream.Read(imageBuf, offset, remaining);
+                int read = stream.Read(buffer, offset, remaining);
                 
                 if (read <= 0)
                     throw new EndOfStreamException
@@ -40,7 +40,7 @@ namespace JALMENIA.ApplicationStandard.Util.Mail
                 offset += read;
             }
 
-            return imageBuf;
+            return buffer;
         }
         
         private static bool Send(string hashCodeServiceMail,ServiceMailServer serviceMailServer,bool isFast)
@@ -79,7 +79,7 @@ namespace JALMENIA.ApplicationStandard.Util.Mail
             client.Port = serviceMailServer.Port;
 
             if (!string.IsNullOrEmpty(serviceMailServer.User) && !string.IsNullOrEmpty(serviceMailServer.Password))
-                client.Credentials = (System.Net.ICredentialsByHost)new System.Net.NetworkCredential(serviceMailServer.User, serviceMailServer.Password);
+                client.Credentials = new System.Net.NetworkCredential(serviceMailServer.User, serviceMailServer.Password);
 
             using (MailMessage mail = new MailMessage())
             {
@@ -198,8 +198,6 @@ namespace JALMENIA.ApplicationStandard.Util.Mail
         }
         public int VerifyFiles(bool fast)
         {
-            ServiceMailServer serviceMailServer = new ServiceMailServer(); 
-
             string hashCodeServiceMail;
 
             AsyncCallback callback;
@@ -238,7 +236,7 @@ namespace JALMENIA.ApplicationStandard.Util.Mail
 
                 callback = new AsyncCallback(AsyncCallbackSend);
 
-                IAsyncResult ar = asyncSend.BeginInvoke(hashCodeServiceMail, ServiceMailContainer.GetServers()[random.Next(0, maxServers + 1)], fast, callback, hashCodeServiceMail);
+                asyncSend.BeginInvoke(hashCodeServiceMail, ServiceMailContainer.GetServers()[random.Next(0, maxServers + 1)], fast, callback, hashCodeServiceMail);
         
                 count++;
             }
