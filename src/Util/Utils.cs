@@ -21,12 +21,12 @@ namespace JALMENIA.ApplicationStandard.Util
 
         public static T[] ToArray(System.Collections.Generic.IList<T> list)
         {
-            T[] listSecurity = new T[list.Count];
+            T[] array = new T[list.Count];
             for (int i = 0; list.Count > i; i++)
             {
-                listSecurity[i] = list[i];
+                array[i] = list[i];
             }
-            return listSecurity;
+            return array;
         }
 
     }
@@ -40,7 +40,7 @@ namespace JALMENIA.ApplicationStandard.Util
         /// <returns>System.String, Password generado</returns>
         public static string GenerateRandomPassword(int size)
         {
-            string password = "sdJ79FOY22o8w6kr13turxa8rgbpkZTVV3ZFI31";
+            string characters = "sdJ79FOY22o8w6kr13turxa8rgbpkZTVV3ZFI31";
 
             string newPassword = "";
             using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
@@ -49,8 +49,8 @@ namespace JALMENIA.ApplicationStandard.Util
                 while (newPassword.Length < size)
                 {
                     rng.GetBytes(randomBytes);
-                    int index = (int)(BitConverter.ToUInt32(randomBytes, 0) % (uint)(password.Length - 1));
-                    newPassword += password.Substring(index, 1);
+                    int index = (int)(BitConverter.ToUInt32(randomBytes, 0) % (uint)(characters.Length - 1));
+                    newPassword += characters.Substring(index, 1);
                 }
             }
 

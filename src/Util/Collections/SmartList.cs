@@ -175,15 +175,15 @@ namespace JALMENIA.ApplicationStandard.Util.Collections
 
         public void Add(T item)
         {                    
-            List<T> shoppingCart = this.Items;
-            shoppingCart.Add(item);            
-            this.Items = shoppingCart;
+            List<T> items = this.Items;
+            items.Add(item);            
+            this.Items = items;
         }
         public void RemoveAt(int index)
         {
-            List<T> shoppingCart = this.Items;
-            shoppingCart.RemoveAt(index);
-            this.Items = shoppingCart;
+            List<T> items = this.Items;
+            items.RemoveAt(index);
+            this.Items = items;
         }
     }
 }
