@@ -27,8 +27,6 @@ namespace JALMENIA.ApplicationStandard.Util.Web
             catch
             {
             }
-
-            return;
         }
 
 

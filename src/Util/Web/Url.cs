@@ -18,7 +18,6 @@ namespace JALMENIA.ApplicationStandard.Util.Web
         public string ChangeQuerystringField(string url, string fieldName, string fieldValue)
         {
             string newQueryString;
-            string[] arr;
             string[] strValues;
 
             string newUrl = url.Substring(0, url.LastIndexOf("/") + 1);
@@ -36,7 +35,7 @@ namespace JALMENIA.ApplicationStandard.Util.Web
                 {
                     strValues = nameValue.Split('=');
                     if (strValues[0].ToLower() != fieldName.ToLower())
-                        newQueryString = newQueryString + nameValue + "&"; ;
+                        newQueryString = newQueryString + nameValue + "&";
                 }
             }
 
@@ -101,7 +100,7 @@ namespace JALMENIA.ApplicationStandard.Util.Web
             //Obtenemos la url escrita por el usuario.
             string userUrl = app.Request.Path.ToString().ToLower();
             //Leemos la aplicacion que esta correindo
-            string rooUrl = app.Request.ApplicationPath;
+            string rootUrl = app.Request.ApplicationPath;
             //Leemos del cache la configuracion de las rutas
             string file = ConfigurationManager.AppSettings["RewriteContainer"].ToString();
             DataSet ds;
@@ -123,8 +122,7 @@ namespace JALMENIA.ApplicationStandard.Util.Web
                 Match m = r.Match(userUrl);
                 if (m.Success)
                 {
-                    int rootIndex = m.Index;
-                    app.Context.RewritePath(rooUrl + item["rewrite"].ToString(), "", item["querystring"].ToString() + userUrl.Substring(rootIndex + m.Length));
+                    app.Context.RewritePath(rootUrl + item["rewrite"].ToString(), "", item["querystring"].ToString() + userUrl.Substring(m.Index + m.Length));
                 }
             }
         }

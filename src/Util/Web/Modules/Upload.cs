@@ -210,10 +210,6 @@ namespace JALMENIA.ApplicationStandard.Util.Web.Modules
 
         private void context_EndRequest(object sender, EventArgs e)
         {
-            // Leemos la configuración.
-            HttpApplication app = sender as HttpApplication;
-            string[] pages = (string[])app.Application[pagesKey];
-
             // Si está en la lista de páginas aptas.
             if (IsUploadPages())
             {
@@ -224,10 +220,6 @@ namespace JALMENIA.ApplicationStandard.Util.Web.Modules
 
         private void context_Error(object sender, EventArgs e)
         {
-            // Leemos la configuración.
-            HttpApplication app = sender as HttpApplication;
-            string[] pages = (string[])app.Application[pagesKey];
-
             // Si está en la lista de páginas aptas.
             if (IsUploadPages())
             {
@@ -245,7 +237,7 @@ namespace JALMENIA.ApplicationStandard.Util.Web.Modules
 
         private HttpWorkerRequest GetWorkerRequest(HttpContext context)
         {
-            IServiceProvider provider = (IServiceProvider)HttpContext.Current;
+            IServiceProvider provider = (IServiceProvider)context;
             return (HttpWorkerRequest)provider.GetService(typeof(HttpWorkerRequest));
         }
 
